@@ -1,0 +1,9 @@
+/// <summary>
+/// Names are shown to players as they stand, so renaming a member changes what they see.
+/// </summary>
+public enum Gender
+{
+    mannelijk,
+    vrouwelijk,
+    onzijdig
+}

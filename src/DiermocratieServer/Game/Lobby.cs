@@ -86,9 +86,8 @@ namespace DiermocratieServer.Game
         public AnimalData GetAnimal(Session player)
         {
             var i = Players.FindIndex(p => p == player);
-            // Before the game starts mAnimalData is null, so this throws for a player who is in
-            // the lobby.
-            return i == -1 ? null : mAnimalData[i];
+            // Before the game starts mAnimalData is null, and so is the animal of every player.
+            return i == -1 || mAnimalData == null ? null : mAnimalData[i];
         }
 
         public async Task<bool> ResendData(Session player)

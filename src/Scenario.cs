@@ -48,6 +48,6 @@ public class Scenario
 
     public string ToString()
     {
-        return ("Briefing: " + MainBriefing + "\n" +SpeciesBriefing + "\nVoting Options: " + VotingOptions + "\nVoting Topic: " + VotingTopic + "\nVotingTime: " + VotingTime + "\n");
+        return ("Briefing: " + MainBriefing + "\n" + string.Join("\n", SpeciesBriefing) + "\nVoting Options: " + string.Join(", ", VotingOptions) + "\nVoting Topic: " + string.Join("\n", VotingTopic) + "\nVotingTime: " + VotingTime + "\n");
     }
 }

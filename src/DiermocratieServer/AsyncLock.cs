@@ -37,14 +37,18 @@ namespace DiermocratieServer
             if (func())
             {
                 await semaphore.WaitAsync();
-                if (func())
+                try
                 {
-                    await trueBranch();
-                    semaphore.Release();
-                    return;
+                    if (func())
+                    {
+                        await trueBranch();
+                        return;
+                    }
                 }
-
-                semaphore.Release();
+                finally
+                {
+                    semaphore.Release();
+                }
             }
 
             await falseBranch();

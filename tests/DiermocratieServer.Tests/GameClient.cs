@@ -119,7 +119,7 @@ namespace DiermocratieServer.Tests
 
         public Task SendText(string json)
         {
-            return Socket.SendAsync(Encoding.ASCII.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
+            return Socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace DiermocratieServer.Tests
             while (true)
             {
                 var result = await Socket.ReceiveAsync(buffer, timeout.Token);
-                var text = Encoding.ASCII.GetString(buffer, 0, result.Count);
+                var text = Encoding.UTF8.GetString(buffer, 0, result.Count);
                 if (JsonSerializer.Deserialize<JsonPacket>(text, JSON_OPTIONS).Type == typeof(T).Name)
                 {
                     return JsonSerializer.Deserialize<T>(text, JSON_OPTIONS);

@@ -110,17 +110,18 @@ namespace DiermocratieServer.Tests
             await players[0].Send(new GroupMessage { ContextID = 1, Message = "alleen mijn soort" });
             Assert.Equal("alleen mijn soort", (await players[0].Receive<GroupMessage>()).Message);
 
-            await players[0].Send(new PublicMessage { ContextID = 1, Message = "hallo allemaal" });
+            // Sent unescaped, as a client's JSON may carry any UTF-8 text.
+            await players[0].SendText("{\"Type\":\"PublicMessage\",\"ContextID\":1,\"Message\":\"hallo allemaal, één stal\"}");
             foreach (var player in players)
             {
-                Assert.Equal("hallo allemaal", (await player.Receive<PublicMessage>()).Message);
+                Assert.Equal("hallo allemaal, één stal", (await player.Receive<PublicMessage>()).Message);
                 player.Dispose();
             }
 
             Assert.True(LobbyManager.INSTANCE.TryGetLobby(lobbyId, out Lobby lobby));
             Assert.Contains($"#{from} psst", lobby.History.Dump);
             Assert.Contains($"#{from}: alleen mijn soort", lobby.History.Dump);
-            Assert.Contains($"#{from}: hallo allemaal", lobby.History.Dump);
+            Assert.Contains($"#{from}: hallo allemaal, één stal", lobby.History.Dump);
         }
 
         [Fact]

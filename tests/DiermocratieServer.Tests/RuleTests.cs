@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using DiermocratieServer.Game;
 using Xunit;
@@ -10,7 +11,7 @@ namespace DiermocratieServer.Tests
 {
     /// <summary>
     /// The rules that the jobs rest on: voting and group chat in a Lobby of Sessions, and what the
-    /// server does with disconnects, rejoins and stray packets.
+    /// server does with disconnects, rejoins and stray packets; the lock that the send queues rest on.
     /// </summary>
     public class RuleTests
     {
@@ -161,6 +162,15 @@ namespace DiermocratieServer.Tests
             Assert.Equal(2, (await waiting.Receive<GameStart>()).Animals.Length);
             Assert.True(LobbyManager.INSTANCE.TryGetLobby(lobbyId, out Lobby lobby));
             Assert.DoesNotContain("?", lobby.History.Dump);
+        }
+
+        [Fact]
+        public async Task ABranchThatThrowsUnderTheLockStillReleasesIt()
+        {
+            var semaphore = new SemaphoreSlim(1, 1);
+            await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                semaphore.LockedConditional(() => true, () => throw new InvalidOperationException(), () => Task.CompletedTask));
+            Assert.Equal(1, semaphore.CurrentCount);
         }
     }
 }

@@ -47,6 +47,10 @@ namespace DiermocratieServer.Game
 
             var success = await AsyncLock.Locked(lobbyLock, async () =>
             {
+                // The last leave may have destroyed the lobby while this join waited for its lock.
+                if (!mLobbies.TryGetValue(lobbyId, out var current) || current.lobby != lobby)
+                    return (bool?)null;
+
                 var wasAdded = lobby.TryAddPlayer(s);
 
                 if (wasAdded)
@@ -63,7 +67,10 @@ namespace DiermocratieServer.Game
                 return wasAdded;
             });
             
-            return (lobby, success);
+            if (success == null)
+                return await AddSessionToLobby(lobbyId, s);
+
+            return (lobby, success.Value);
         }
 
         public async Task ForceStartLobby(int lobbyId)
@@ -71,15 +78,14 @@ namespace DiermocratieServer.Game
             if (mLobbies.TryGetValue(lobbyId, out var val))
             {
                 var (lobby, lobbyLock) = val;
-                // Checked outside the lock, so a start racing in just before this can still make
-                // StartGame throw inside it.
                 if (lobby.Running)
                 {
                     Logging.Debug($"Attempting to force start already running lobby {lobbyId}");
                     return;
                 }
                     
-                await AsyncLock.Locked(lobbyLock, () => StartGameThenRunInBackground(lobbyId, lobby));
+                // Checked again inside the lock, as a start may have raced in just before it.
+                await AsyncLock.Locked(lobbyLock, () => lobby.Running ? Task.CompletedTask : StartGameThenRunInBackground(lobbyId, lobby));
             }
             else
             {

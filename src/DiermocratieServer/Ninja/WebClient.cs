@@ -28,7 +28,7 @@ namespace DiermocratieServer.Ninja
 
         public async Task SendAsync(string txt)
         {
-            byte[] bytes = Encoding.ASCII.GetBytes(txt);
+            byte[] bytes = Encoding.UTF8.GetBytes(txt);
             await mWebSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, mToken);
         }
 
@@ -52,19 +52,27 @@ namespace DiermocratieServer.Ninja
             while (!mToken.IsCancellationRequested && !until())
             {
                 WebSocketReceiveResult result = await mWebSocket.ReceiveAsync(mBuffer, mToken);
+                int count = result.Count;
+                // A message may come in several frames: they are gathered until its end or a full buffer.
+                while (!result.EndOfMessage && count < BUFFER_SIZE)
+                {
+                    result = await mWebSocket.ReceiveAsync(mBuffer.Slice(count), mToken);
+                    count += result.Count;
+                }
+
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     Debug($"Client initiated close. Status: {result.CloseStatus} Description: {result.CloseStatusDescription}");
                     break;
                 }
-                else if (result.Count > BUFFER_SIZE)
+                else if (!result.EndOfMessage)
                 {
                     await mWebSocket.CloseAsync(WebSocketCloseStatus.MessageTooBig,
-                        $"Web socket frame cannot exceed buffer size of {BUFFER_SIZE:#,##0} bytes. Send multiple frames instead.", mToken);
+                        $"Web socket message cannot exceed buffer size of {BUFFER_SIZE:#,##0} bytes.", mToken);
                     break;
                 }
 
-                await context.OnMessageAsync(Encoding.ASCII.GetString(mBuffer.Array, mBuffer.Offset, result.Count));
+                await context.OnMessageAsync(Encoding.UTF8.GetString(mBuffer.Array, mBuffer.Offset, count));
             }
         }
 

@@ -14,8 +14,7 @@ namespace DiermocratieServer.Ninja
         {
             AddHandler<Handshake>(async handshake =>
             {
-                WebSession session = await sessionManager.GetOrAdd(handshake.SessionID ?? string.Empty, cancelConnection);
-                Session = session;
+                Session = await sessionManager.GetOrAdd(handshake.SessionID ?? string.Empty, cancelConnection);
                 // Respond with session ID.
                 await SendAsync(handshake.ContextID, new Handshake { SessionID = Session.ID });
             });

@@ -34,8 +34,7 @@ namespace DiermocratieServer.Ninja
             mSessionManager = new WebSessionManager(() => sessionFactory(GenerateUniqueSessionID()));
             mSupportedSubProtocols = new HashSet<string>(supportedSubProtocols ?? Array.Empty<string>());
 
-            var ipAddress = IPAddress.Any;
-            mListener = new TcpListener(ipAddress, port);
+            mListener = new TcpListener(IPAddress.Any, port);
             mListener.Start();
 
             Logging.Debug($"Server started listening on port {port}");
@@ -121,7 +120,6 @@ namespace DiermocratieServer.Ninja
                 var webClient = new WebClient(connId, webSocket, cancelConnectionSource.Token);
 
                 webClient.Debug("Looping communication for handshake");
-                var checkAliveBuff = new byte[1];
                 var handshake = new WebHandshake(mSessionManager, cancelConnectionSource)
                 {
                     Sender = webClient.SendAsync

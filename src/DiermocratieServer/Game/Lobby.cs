@@ -228,10 +228,7 @@ namespace DiermocratieServer.Game
             var ticksToVote = Math.Max(0, (mVoteTime - DateTime.Now).Ticks);
             if (ticksToVote > 0)
             {
-                // Round-trips the species through its name to get the Species enum's integer value
-                // for the briefing.
-                var s = (int)Enum.Parse(typeof(Species), mAnimalData[i].species.ToString());
-                await p.UIManager.SendAsync(mScenario.ToBriefing(s));
+                await p.UIManager.SendAsync(mScenario.ToBriefing((int)mAnimalData[i].species));
             }
 
             await p.UIManager.SendAsync(new NextVote

@@ -21,7 +21,7 @@ namespace DiermocratieServer.Game
 
         public static readonly LobbyManager INSTANCE = new LobbyManager();
 
-        private readonly ConcurrentDictionary<int, (Lobby lobby, SemaphoreSlim SemaphoreSlim)> mLobbies = new ConcurrentDictionary<int, (Lobby lobby, SemaphoreSlim SemaphoreSlim)>();
+        private readonly ConcurrentDictionary<int, (Lobby lobby, SemaphoreSlim lobbyLock)> mLobbies = new ConcurrentDictionary<int, (Lobby lobby, SemaphoreSlim lobbyLock)>();
        
         private LobbyManager() { }
 

@@ -46,10 +46,10 @@ namespace DiermocratieServer
                 await LobbyManager.INSTANCE.ForceStartLobby(packet.LobbyID);
             });
 
-            AddHandler<UIMgrActive>(async join =>
+            AddHandler<UIMgrActive>(async active =>
             {
-                Logging.Debug($"Setting UIMGR to {join.ContextID}");
-                await UIManager.SetID(join.ContextID);
+                Logging.Debug($"Setting UIMGR to {active.ContextID}");
+                await UIManager.SetID(active.ContextID);
             });
 
             AddHandler<AnimalAnnouncement>(async announce =>

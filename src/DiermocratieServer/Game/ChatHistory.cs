@@ -47,10 +47,9 @@ namespace DiermocratieServer.Game
 
                 foreach (var (key, queue) in mPrivateMessages)
                 {
-                    var (fromID, toID) = key;
-                    // These are the lower and higher IDs of the pair, not sender and receiver; the
-                    // sender is in each line.
-                    sb.AppendLine($"-- START PRIVATE CHAT #{fromID}, #{toID} --");
+                    var (lowerID, higherID) = key;
+                    // The sender is in each line.
+                    sb.AppendLine($"-- START PRIVATE CHAT #{lowerID}, #{higherID} --");
                     foreach (var (dt, from, txt) in queue)
                     {
                         // Private lines have no colon after the sender, unlike group and public
